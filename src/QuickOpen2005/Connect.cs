@@ -18,6 +18,24 @@ namespace Lorverex.VsAddins.QuickOpen
 		public Connect()
 		{
 		}
+
+		/// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+		/// <param term='application'>Root object of the host application.</param>
+		/// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+		/// <param term='addInInst'>Object representing this Add-in.</param>
+		/// <param term='custom'>Array of parameters that are host application specific.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+		{
+			applicationObject = (DTE2)application;
+			addInInstance = (AddIn)addInInst;
+			if(connectMode == ext_ConnectMode.ext_cm_UISetup)
+			{
+				object[] contextGUIDS = new object[] { };
+				Commands2 commands = (Commands2)applicationObject.Commands;
+				commands.AddNamedCommand2(addInInstance, "QuickOpen", "Quick Open", "Finds a file of the solution by part of its name and opens it.", true, 0, ref contextGUIDS, (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled, (int)vsCommandStyle.vsCommandStyleText, vsCommandControlType.vsCommandControlTypeButton);
+			}
+		}
 		
 		/// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
 		/// <param term='disconnectMode'>Describes how the Add-in is being unloaded.</param>
