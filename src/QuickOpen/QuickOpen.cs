@@ -204,7 +204,7 @@ namespace Lorverex.VsAddins.QuickOpen
 						return 5;		// Schema
 					if (projectItem.Name.EndsWith(".css"))
 						return 9;		// StyleSheet
-					if (projectItem.Name.EndsWith(".xlst"))
+					if (projectItem.Name.EndsWith(".xslt"))
 						return 10;		// XSLT
 					if (projectItem.Name.EndsWith(".config"))
 						return 11;		// WebConfig
