@@ -121,22 +121,22 @@ namespace DevEnv
 					projectFile = file;
 				}
 
-			ProjectItems items = ReadItems(folder, projectFile != null, projectFile);
+			ProjectItems items = ReadItems(folder, projectFile);
 			return new Members { { "get_Name", a => Path.GetFileName(folder) }, { "get_Kind", a => kind }, { "get_ProjectItems", a => items } }.As<Project>();
 		}
 
-		/// <summary>A project's folders and files, or a solution folder's items, whose folders are its sub-projects.</summary>
-		private static ProjectItems ReadItems(string folder, bool inProject, string projectFile)
+		/// <summary>A project's folders and files but its project file, or, without a project file, a solution folder's items, whose folders are its sub-projects.</summary>
+		private static ProjectItems ReadItems(string folder, string projectFile)
 		{
 			List<object> items = new List<object>();
 			foreach (string path in Entries(folder, true))
 			{
 				bool isFolder = Directory.Exists(path);
-				if (!inProject)
+				if (projectFile == null)
 					items.Add(Item(path, SolutionItem, isFolder ? ReadProject(path) : null, null));
 				else if (path != projectFile)
 					items.Add(Item(path, isFolder ? PhysicalFolder : PhysicalFile, null,
-						isFolder ? ReadItems(path, true, null) : Collection<ProjectItems>(new List<object>())));
+						isFolder ? ReadItems(path, projectFile) : Collection<ProjectItems>(new List<object>())));
 			}
 			return Collection<ProjectItems>(items);
 		}
