@@ -40,7 +40,7 @@ namespace Lorverex.VsAddins.QuickOpen
 			{
 				TreeNode projectNode = new TreeNode(project.Name);
 				projectNode.Tag = project;
-				projectNode.ImageIndex = projectNode.SelectedImageIndex = (project.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}") ? 0 : 1;
+				projectNode.ImageIndex = projectNode.SelectedImageIndex = (project.Kind == ProjectKinds.vsProjectKindSolutionFolder) ? 0 : 1;
 				this.fileTree.Nodes.Add(projectNode);
 
 				AnalizeProjectItems(projectNode, project.ProjectItems);
@@ -178,9 +178,9 @@ namespace Lorverex.VsAddins.QuickOpen
 		private void OpenSelectedFile()
 		{
 			ProjectItem projectItem = (this.fileTree.SelectedNode == null) ? null : this.fileTree.SelectedNode.Tag as ProjectItem;
-			if (projectItem != null && projectItem.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}")
+			if (projectItem != null && projectItem.Kind == Constants.vsProjectItemKindPhysicalFile)
 			{
-				projectItem.Open("{00000000-0000-0000-0000-000000000000}").Activate();
+				projectItem.Open(Constants.vsViewKindPrimary).Activate();
 				this.DialogResult = DialogResult.OK;
 			}
 		}
@@ -189,11 +189,11 @@ namespace Lorverex.VsAddins.QuickOpen
 		{
 			switch (projectItem.Kind)
 			{
-				case "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}":		// Physical folder
-				case "{66A26722-8FB5-11D2-AA7E-00C04F688DDE}":		// Solution items
+				case Constants.vsProjectItemKindPhysicalFolder:
+				case Constants.vsProjectItemKindSolutionItems:
 					return 0;		// Folder
 
-				case "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}":		// Physical file
+				case Constants.vsProjectItemKindPhysicalFile:
 					if (projectItem.Name.EndsWith(".cs"))
 						return 2;		// ClassCS
 					if (projectItem.Name.EndsWith(".vb"))
