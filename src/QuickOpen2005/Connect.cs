@@ -78,7 +78,7 @@ namespace Lorverex.VsAddins.QuickOpen
 			{
 				if(commandName == "Lorverex.VsAddins.QuickOpen.Connect.QuickOpen")
 				{
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
+					status = vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
 				}
 			}
 		}
