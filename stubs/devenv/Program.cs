@@ -36,10 +36,6 @@ namespace DevEnv
 
 	public static class Host
 	{
-		private const string SolutionFolder = "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}";
-		private const string SolutionItem = "{66A26722-8FB5-11D2-AA7E-00C04F688DDE}";
-		private const string PhysicalFolder = "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}";
-		private const string PhysicalFile = "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}";
 		private static readonly Dictionary<string, string> projectKinds = new Dictionary<string, string>
 		{
 			{ ".csproj", "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}" },
@@ -113,7 +109,7 @@ namespace DevEnv
 		/// <summary>A folder with a project file is a project; any other folder is a solution folder.</summary>
 		private static Project ReadProject(string folder)
 		{
-			string kind = SolutionFolder, projectFile = null;
+			string kind = ProjectKinds.vsProjectKindSolutionFolder, projectFile = null;
 			foreach (string file in Directory.GetFiles(folder))
 				if (projectKinds.ContainsKey(Path.GetExtension(file)))
 				{
@@ -133,9 +129,9 @@ namespace DevEnv
 			{
 				bool isFolder = Directory.Exists(path);
 				if (projectFile == null)
-					items.Add(Item(path, SolutionItem, isFolder ? ReadProject(path) : null, null));
+					items.Add(Item(path, Constants.vsProjectItemKindSolutionItems, isFolder ? ReadProject(path) : null, null));
 				else if (path != projectFile)
-					items.Add(Item(path, isFolder ? PhysicalFolder : PhysicalFile, null,
+					items.Add(Item(path, isFolder ? Constants.vsProjectItemKindPhysicalFolder : Constants.vsProjectItemKindPhysicalFile, null,
 						isFolder ? ReadItems(path, projectFile) : Collection<ProjectItems>(new List<object>())));
 			}
 			return Collection<ProjectItems>(items);
